@@ -147,8 +147,6 @@ namespace ace_guidelines {
             StartupHelper();
             object o = m_pSite.GetEventSourceInstance("EnvironmentEvents", "DTEEvents");
             if (!ReferenceEquals(o, null)) {
-                // DocumentEvents has no setter in the shown code, so the assignment to it below
-                // cannot compile as written.
                 ace_guidelines.EnvironmentEvents.DTEEvents = (EnvDTE.DTEEvents)o;
                 o = null;
             }
@@ -290,6 +288,16 @@ namespace ace_guidelines {
             get {
                 EnvDTE.DocumentEvents DocumentEvents = _DocumentEvents;
                 return DocumentEvents;
+            }
+            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
+            set {
+                if (!object.ReferenceEquals(_DocumentEvents, null)) {
+                    _DocumentEvents.DocumentSaved -= DocumentEvents_DocumentSaved;
+                }
+                _DocumentEvents = value;
+                if (!object.ReferenceEquals(_DocumentEvents, null)) {
+                    _DocumentEvents.DocumentSaved += DocumentEvents_DocumentSaved;
+                }
             }
         }
 
