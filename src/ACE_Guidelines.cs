@@ -473,8 +473,9 @@ namespace ace_guidelines {
             if (!bypass_) {
                 try {
                     // Tabs become two spaces in the whole current document, except in .mpd files,
-                    // whose tabs are left alone. FindReplace acts on the active document, not on
-                    // the document argument.
+                    // whose tabs are left alone. FindReplace acts on the active document, so the
+                    // saved document is activated first.
+                    document.Activate();
                     if (!document.Name.EndsWith(".mpd"))
                         _ApplicationObjects.DTE.Find.FindReplace(EnvDTE.vsFindAction.vsFindActionReplaceAll, "\\t", (int)EnvDTE.vsFindOptions.vsFindOptionsRegularExpression, System.Convert.ToString("  "), EnvDTE.vsFindTarget.vsFindTargetCurrentDocument, System.Convert.ToString(""), System.Convert.ToString(""), EnvDTE.vsFindResultsLocation.vsFindResultsNone);
                     // Strips trailing whitespace on every line for all file types that reach here,

@@ -80,21 +80,21 @@ namespace VisualStudio {
         }
 
         /// <summary>
-        /// Opens a file as the active document; its Save writes the text back, then raises
-        /// DocumentSaved, as any save does.
+        /// Opens a file as the active document; Activate makes it the active one again, and Save
+        /// writes the text back, then raises DocumentSaved, as any save does.
         /// </summary>
         public EnvDTE.Document Open(string path) {
             var document = new Document { Path = path, Text = Encoding.GetString(System.IO.File.ReadAllBytes(path)) };
             document.Proxy = (EnvDTE.Document)new StandIn(typeof(EnvDTE.Document), new Dictionary<string, Func<object[], object>> {
                 { "get_Name", args => System.IO.Path.GetFileName(path) },
                 { "Save", args => Save(document) },
+                { "Activate", args => { active = document; return null; } },
             }).GetTransparentProxy();
             active = document;
             return document.Proxy;
         }
 
         private object Save(Document document) {
-            active = document;
             System.IO.File.WriteAllBytes(document.Path, Encoding.GetBytes(document.Text));
             foreach (var handler in documentSaved) {
                 handler(document.Proxy);

@@ -70,6 +70,17 @@ namespace ace_guidelines.tests {
         }
 
         [Fact]
+        public void SaveCleansTheSavedDocumentNotTheActiveOne() {
+            string saved = Path.Combine(folder, "a.cpp"), other = Path.Combine(folder, "b.cpp");
+            File.WriteAllText(saved, "x\t");
+            File.WriteAllText(other, "y");
+            EnvDTE.Document document = host.Open(saved);
+            host.Open(other);
+            document.Save("");
+            Assert.Equal("x", File.ReadAllText(saved));
+        }
+
+        [Fact]
         public void NestedSaveOnlyClearsTheFlagSoTheNextSaveIsCleaned() {
             Assert.Equal("x", Save("a.cpp", "x\t"));
             Assert.Equal("y", Save("a.cpp", "y \t"));
