@@ -484,13 +484,14 @@ namespace ace_guidelines {
                     // "int x;".
                     _ApplicationObjects.DTE.Find.FindReplace(EnvDTE.vsFindAction.vsFindActionReplaceAll, ":Zs+$", (int)EnvDTE.vsFindOptions.vsFindOptionsRegularExpression, System.Convert.ToString(string.Empty), EnvDTE.vsFindTarget.vsFindTargetCurrentDocument, System.Convert.ToString(""), System.Convert.ToString(""), EnvDTE.vsFindResultsLocation.vsFindResultsNone);
                     // Set before Save so the nested DocumentSaved call fired by this Save takes
-                    // the else branch. If Save throws, the flag stays true and the next real save
-                    // is skipped once, which clears it again.
+                    // the else branch. If Save throws, the handler clears the flag so the next
+                    // real save is cleaned.
                     bypass_ = true;
                     document.Save("");
                 }
                 catch (System.Exception ex) {
                     Microsoft.VisualBasic.CompilerServices.ProjectData.SetProjectError(ex);
+                    bypass_ = false;
                     System.Exception exc = ex;
                     Microsoft.VisualBasic.Interaction.MsgBox((exc.Message), (Microsoft.VisualBasic.MsgBoxStyle.OkOnly), ("ACE Guideline Macros"));
                     Microsoft.VisualBasic.CompilerServices.ProjectData.ClearProjectError();
