@@ -49,9 +49,7 @@ namespace ace_guidelines {
         /// passed in.
         /// </summary>
         public void SetHandle(int @int) {
-            var _with1 = this;
-            System.IntPtr nint = new System.IntPtr(@int);
-            _with1.m_Handle = nint;
+            m_Handle = new System.IntPtr(@int);
         }
 
         /// <summary>
@@ -71,20 +69,17 @@ namespace ace_guidelines {
             if (m_Handle.Equals(System.IntPtr.Zero)) {
                 return null;
             } else {
-                System.Windows.Forms.IWin32Window GetParentWindow = this;
-                return GetParentWindow;
+                return this;
             }
         }
 
         public string GetWindowTitle() {
-            string GetWindowTitle = m_strTitle;
-            return GetWindowTitle;
+            return m_strTitle;
         }
 
         public System.IntPtr Handle {
             get {
-                System.IntPtr Handle = m_Handle;
-                return Handle;
+                return m_Handle;
             }
         }
 
@@ -268,8 +263,7 @@ namespace ace_guidelines {
 
         public static EnvDTE.DTEEvents DTEEvents {
             get {
-                EnvDTE.DTEEvents DTEEvents = _DTEEvents;
-                return DTEEvents;
+                return _DTEEvents;
             }
             // Synchronized on a static setter locks on the type, so concurrent sets of any of
             // these properties are serialized. The empty if blocks do nothing; the setter only
@@ -286,8 +280,7 @@ namespace ace_guidelines {
 
         public static EnvDTE.DocumentEvents DocumentEvents {
             get {
-                EnvDTE.DocumentEvents DocumentEvents = _DocumentEvents;
-                return DocumentEvents;
+                return _DocumentEvents;
             }
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
             set {
@@ -303,8 +296,7 @@ namespace ace_guidelines {
 
         public static EnvDTE.WindowEvents WindowEvents {
             get {
-                EnvDTE.WindowEvents WindowEvents = _WindowEvents;
-                return WindowEvents;
+                return _WindowEvents;
             }
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
             set {
@@ -318,8 +310,7 @@ namespace ace_guidelines {
 
         public static EnvDTE.TaskListEvents TaskListEvents {
             get {
-                EnvDTE.TaskListEvents TaskListEvents = _TaskListEvents;
-                return TaskListEvents;
+                return _TaskListEvents;
             }
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
             set {
@@ -333,8 +324,7 @@ namespace ace_guidelines {
 
         public static EnvDTE.FindEvents FindEvents {
             get {
-                EnvDTE.FindEvents FindEvents = _FindEvents;
-                return FindEvents;
+                return _FindEvents;
             }
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
             set {
@@ -348,8 +338,7 @@ namespace ace_guidelines {
 
         public static EnvDTE.OutputWindowEvents OutputWindowEvents {
             get {
-                EnvDTE.OutputWindowEvents OutputWindowEvents = _OutputWindowEvents;
-                return OutputWindowEvents;
+                return _OutputWindowEvents;
             }
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
             set {
@@ -363,8 +352,7 @@ namespace ace_guidelines {
 
         public static EnvDTE.SelectionEvents SelectionEvents {
             get {
-                EnvDTE.SelectionEvents SelectionEvents = _SelectionEvents;
-                return SelectionEvents;
+                return _SelectionEvents;
             }
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
             set {
@@ -378,8 +366,7 @@ namespace ace_guidelines {
 
         public static EnvDTE.BuildEvents BuildEvents {
             get {
-                EnvDTE.BuildEvents BuildEvents = _BuildEvents;
-                return BuildEvents;
+                return _BuildEvents;
             }
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
             set {
@@ -393,8 +380,7 @@ namespace ace_guidelines {
 
         public static EnvDTE.SolutionEvents SolutionEvents {
             get {
-                EnvDTE.SolutionEvents SolutionEvents = _SolutionEvents;
-                return SolutionEvents;
+                return _SolutionEvents;
             }
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
             set {
@@ -408,8 +394,7 @@ namespace ace_guidelines {
 
         public static EnvDTE.ProjectItemsEvents SolutionItemsEvents {
             get {
-                EnvDTE.ProjectItemsEvents SolutionItemsEvents = _SolutionItemsEvents;
-                return SolutionItemsEvents;
+                return _SolutionItemsEvents;
             }
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
             set {
@@ -423,8 +408,7 @@ namespace ace_guidelines {
 
         public static EnvDTE.ProjectItemsEvents MiscFilesEvents {
             get {
-                EnvDTE.ProjectItemsEvents MiscFilesEvents = _MiscFilesEvents;
-                return MiscFilesEvents;
+                return _MiscFilesEvents;
             }
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
             set {
@@ -438,8 +422,7 @@ namespace ace_guidelines {
 
         public static EnvDTE.DebuggerEvents DebuggerEvents {
             get {
-                EnvDTE.DebuggerEvents DebuggerEvents = _DebuggerEvents;
-                return DebuggerEvents;
+                return _DebuggerEvents;
             }
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
             set {
