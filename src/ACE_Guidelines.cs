@@ -23,7 +23,6 @@ namespace ace_guidelines {
             }
             catch (System.Exception ex) {
                 Microsoft.VisualBasic.CompilerServices.ProjectData.SetProjectError(ex);
-                System.Exception exc = ex;
                 Microsoft.VisualBasic.CompilerServices.ProjectData.ClearProjectError();
             }
         }
@@ -460,12 +459,12 @@ namespace ace_guidelines {
                     // saved document is activated first.
                     document.Activate();
                     if (!document.Name.EndsWith(".mpd"))
-                        _ApplicationObjects.DTE.Find.FindReplace(EnvDTE.vsFindAction.vsFindActionReplaceAll, "\\t", (int)EnvDTE.vsFindOptions.vsFindOptionsRegularExpression, System.Convert.ToString("  "), EnvDTE.vsFindTarget.vsFindTargetCurrentDocument, System.Convert.ToString(""), System.Convert.ToString(""), EnvDTE.vsFindResultsLocation.vsFindResultsNone);
+                        _ApplicationObjects.DTE.Find.FindReplace(EnvDTE.vsFindAction.vsFindActionReplaceAll, "\\t", (int)EnvDTE.vsFindOptions.vsFindOptionsRegularExpression, "  ", EnvDTE.vsFindTarget.vsFindTargetCurrentDocument, "", "", EnvDTE.vsFindResultsLocation.vsFindResultsNone);
                     // Strips trailing whitespace on every line for all file types that reach here,
                     // including .mpd files. In the environment's old regex dialect ":Zs+$" is one
                     // or more space separators up to the end of a line, so "int x;   " becomes
                     // "int x;".
-                    _ApplicationObjects.DTE.Find.FindReplace(EnvDTE.vsFindAction.vsFindActionReplaceAll, ":Zs+$", (int)EnvDTE.vsFindOptions.vsFindOptionsRegularExpression, System.Convert.ToString(string.Empty), EnvDTE.vsFindTarget.vsFindTargetCurrentDocument, System.Convert.ToString(""), System.Convert.ToString(""), EnvDTE.vsFindResultsLocation.vsFindResultsNone);
+                    _ApplicationObjects.DTE.Find.FindReplace(EnvDTE.vsFindAction.vsFindActionReplaceAll, ":Zs+$", (int)EnvDTE.vsFindOptions.vsFindOptionsRegularExpression, string.Empty, EnvDTE.vsFindTarget.vsFindTargetCurrentDocument, "", "", EnvDTE.vsFindResultsLocation.vsFindResultsNone);
                     // Set before Save so the nested DocumentSaved call fired by this Save takes
                     // the else branch. If Save throws, the handler clears the flag so the next
                     // real save is cleaned.
@@ -475,8 +474,7 @@ namespace ace_guidelines {
                 catch (System.Exception ex) {
                     Microsoft.VisualBasic.CompilerServices.ProjectData.SetProjectError(ex);
                     bypass_ = false;
-                    System.Exception exc = ex;
-                    Microsoft.VisualBasic.Interaction.MsgBox((exc.Message), (Microsoft.VisualBasic.MsgBoxStyle.OkOnly), ("ACE Guideline Macros"));
+                    Microsoft.VisualBasic.Interaction.MsgBox(ex.Message, Microsoft.VisualBasic.MsgBoxStyle.OkOnly, "ACE Guideline Macros");
                     Microsoft.VisualBasic.CompilerServices.ProjectData.ClearProjectError();
                 }
             } else {
