@@ -47,8 +47,8 @@ namespace ace_guidelines {
         /// The handle comes in as a 32-bit int, so a window handle above the int range cannot be
         /// passed in.
         /// </summary>
-        public void SetHandle(int @int) {
-            m_Handle = new System.IntPtr(@int);
+        public void SetHandle(int handle) {
+            m_Handle = new System.IntPtr(handle);
         }
 
         /// <summary>
